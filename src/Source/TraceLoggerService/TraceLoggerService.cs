@@ -8,7 +8,6 @@ using System.Threading;
 using System.Timers;
 using System.Diagnostics.CodeAnalysis;
 using NationalInstruments.Skyline.MessageBus;
-using NationalInstruments.Skyline.MessageBus.Transports.Tcp.Json;
 using NationalInstruments.Skyline.SkylineMessageLibrary.MessageObjects;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TraceLoggerMessages;
 using NationalInstruments.Skyline.SkylineUtilities;

@@ -1,6 +1,5 @@
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.SkylineMessageLibrary.TraceLoggerMessages;
-using NationalInstruments.Skyline.SkylineUtilities.Serialization.Json;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
