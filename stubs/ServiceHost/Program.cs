@@ -31,21 +31,13 @@ namespace NationalInstruments.Skyline.ServiceHost
                 return 2;
             }
 
-            GenericMessage input = null;
-            service.MessageService.MessagePublished += message =>
-            {
-                if (message != input)
-                {
-                    System.Console.WriteLine(message);
-                }
-            };
+            service.MessageService.MessagePublished += message => System.Console.WriteLine(message);
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
                 if (line.Trim().Length > 0)
                 {
-                    input = GenericMessage.Parse(line);
-                    service.MessageService.Publish(input);
+                    service.MessageService.Publish(GenericMessage.Parse(line));
                 }
             }
 

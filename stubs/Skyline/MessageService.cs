@@ -122,13 +122,13 @@ namespace NationalInstruments.Skyline.MessageBus
     }
 
     /// <summary>
-    /// The bus: hands each published message to every subscriber and every listening client, synchronously.
+    /// The bus: hands each message to every subscriber, and each message that a service publishes to every listening client, synchronously.
     /// </summary>
     public class MessageService
     {
         private readonly List<MessageSubscriber> _subscribers = new List<MessageSubscriber>();
 
-        /// <summary>Raised for every message published, for the clients that listen.</summary>
+        /// <summary>Raised for every message that a service publishes, for the clients that listen.</summary>
         public event Action<GenericMessage> MessagePublished;
 
         /// <summary>Starts handing messages to a subscriber.</summary>
@@ -151,18 +151,19 @@ namespace NationalInstruments.Skyline.MessageBus
             }
         }
 
-        /// <summary>Publishes a message object as JSON under the name of its type.</summary>
+        /// <summary>Publishes a service's message object as JSON under the name of its type, to the clients that listen and the subscribers.</summary>
         /// <param name="message">The message.</param>
         public void Publish(object message)
         {
-            this.Publish(new GenericMessage(message.GetType().Name, JsonConvert.SerializeObject(message)));
+            var generic = new GenericMessage(message.GetType().Name, JsonConvert.SerializeObject(message));
+            this.MessagePublished?.Invoke(generic);
+            this.Publish(generic);
         }
 
-        /// <summary>Publishes a message.</summary>
+        /// <summary>Hands a message to the subscribers.</summary>
         /// <param name="message">The message.</param>
         public void Publish(GenericMessage message)
         {
-            this.MessagePublished?.Invoke(message);
             MessageSubscriber[] subscribers;
             lock (_subscribers)
             {

@@ -56,7 +56,7 @@ namespace NationalInstruments.Skyline.TraceLogger.Tests
         {
             int start = this.Published.Count;
             this.Service.MessageService.Publish(new GenericMessage(typeName, JsonConvert.SerializeObject(body)));
-            return this.Published.Skip(start + 1).ToLookup(message => message.TypeName, message => JObject.Parse(message.Body));
+            return this.Published.Skip(start).ToLookup(message => message.TypeName, message => JObject.Parse(message.Body));
         }
 
         /// <summary>Sends a command; returns its response.</summary>
