@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using NationalInstruments.Skyline.MessageBus;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -57,6 +58,12 @@ namespace NationalInstruments.Skyline.TraceLogger.Tests
 
                 Assert.Equal(3, File.ReadAllLines(Path.Combine(host.LogDirectory, "log_1.txt")).Length);
                 Assert.False(File.Exists(Path.Combine(host.LogDirectory, "log.txt")));
+
+                string blocked = Directory.CreateDirectory(Path.Combine(host.LogDirectory, "log.txt")).FullName;
+                var store = Task.Run(() => host.Store(("Bus", "three")));
+                bool failed = store.Wait(15000) && !store.Result["GenericResponse"].Any();
+                Directory.Delete(blocked);
+                Assert.True(failed);
             }
         }
 
@@ -72,6 +79,10 @@ namespace NationalInstruments.Skyline.TraceLogger.Tests
                 host.Service.LogListDictionary["Bus"].FlushAndClose();
 
                 Assert.EndsWith(" Bus: one", File.ReadAllLines(path).Single());
+
+                host.Service.LogListDictionary["Bus"].MaxFileSize = 1;
+                host.Store(("Bus", "three"));
+                Assert.Equal(3, File.ReadAllLines(Path.Combine(host.LogDirectory, "log.txt")).Length);
             }
         }
 
@@ -193,6 +204,8 @@ namespace NationalInstruments.Skyline.TraceLogger.Tests
 
                 var answer = host.Send("TraceLoggerRegisterTracePointRoutedMessage", new { Origin = "Web", TracePointName = "Web.Get" });
                 host.Send("TraceLoggerRegisterTracePointRoutedMessage", new { Origin = "Bus", TracePointName = "Bus.Send" });
+                host.Command("register", "Save & Load");
+                host.Service.Registry.UpdateFromFile();
 
                 Assert.Equal("Web", (string)answer["GenericResponse"].Single()["Destination"]);
                 Assert.Equal(new[] { "on Bus.Send", "off Web.Get" }, host.Command("list", "Bus.Send", "Web.Get")["ResponseText"].Values<string>().Where(line => line.Length > 0));

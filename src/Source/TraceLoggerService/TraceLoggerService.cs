@@ -186,9 +186,12 @@ namespace NationalInstruments.Skyline.TraceLogger
                     continue;
                 }
 
-                foreach (LogFile logFile in LogListDictionary.Values.Where(logFile => logFile != null && logFile.HaveWritten))
+                lock (this.SyncRoot)
                 {
-                    logFile.FlushAndClose();
+                    foreach (LogFile logFile in LogListDictionary.Values.Where(logFile => logFile != null && logFile.HaveWritten))
+                    {
+                        logFile.FlushAndClose();
+                    }
                 }
 
                 whenToClose = DateTime.Now.AddSeconds(5);
@@ -232,7 +235,7 @@ namespace NationalInstruments.Skyline.TraceLogger
 
             logFile.LogFileStream.Flush();
             FileInfo fileInfo = new FileInfo(logFile.LogPathName);
-            if (fileInfo.Length <= logFile.MaxFileSize)
+            if (fileInfo.Length <= logFile.MaxFileSize || logFile != this.CurrentLogFile)
             {
                 return;
             }

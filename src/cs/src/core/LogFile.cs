@@ -96,6 +96,8 @@ namespace NationalInstruments.Skyline.TraceLogger
                     }
                 }
             }
+
+            throw new IOException("Could not open " + LogPathName, timeOutException);
         }
 
         /// <summary>Writes to the file.</summary>

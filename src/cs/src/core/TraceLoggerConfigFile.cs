@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Xml;
 using System.Xml.Linq;
 using NationalInstruments.Skyline.MessageBus;
@@ -105,11 +106,11 @@ namespace NationalInstruments.Skyline.TraceLogger
                     string timesText = null;
                     if (setting.Times != null)
                     {
-                        timesText = "times='" + setting.Times + "'";
+                        timesText = "times='" + SecurityElement.Escape(setting.Times) + "'";
                     }
 
-                    stream.WriteLine("    <tracepoint name='{0}' enabled='{1}' exceptions='{2}' {3}/>", setting.Name,
-                        setting.Enabled ? "on" : "off", exceptionsText, timesText ?? string.Empty);
+                    stream.WriteLine("    <tracepoint name='{0}' enabled='{1}' exceptions='{2}' {3}/>", SecurityElement.Escape(setting.Name),
+                        setting.Enabled ? "on" : "off", SecurityElement.Escape(exceptionsText), timesText ?? string.Empty);
                 }
 
                 stream.WriteLine("</tracepoints>");

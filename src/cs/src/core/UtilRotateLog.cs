@@ -26,7 +26,7 @@ namespace NationalInstruments.Skyline.TraceLogger
                 {
                     try
                     {
-                        File.Delete(Path.Combine(SkylinePathConstants.LogDirectory, "log_10.txt"));
+                        File.Delete(Path.Combine(SkylinePathConstants.LogDirectory, "log_" + service.MaxLogFiles + ".txt"));
                     }
                     catch (DirectoryNotFoundException)
                     {
