@@ -12,9 +12,9 @@ using Xunit;
 namespace NationalInstruments.Skyline.TraceLogger.Tests
 {
     /// <summary>
-    /// One test a job of the TraceLogger, each through the service as the host loads it and joins it to the bus.
+    /// Tests of the TraceLogger service, each through the service as the host loads it and joins it to the bus.
     /// </summary>
-    public class JobTests
+    public class TraceLoggerServiceTests
     {
         [Fact]
         public void StartsByItsOptionAndShutsDownWithTheFilesClosed()
