@@ -38,27 +38,27 @@ namespace NationalInstruments.Skyline.TraceLogger
                         {
                             responseText.Add(string.Empty);
                         }
-                        int tmp = responseText.Count;
+                        int groupStart = responseText.Count;
                         responseText.AddRange(levelsRegistered.Where(m => !m.Value.Enabled && m.Value.Exceptions.Any()).Select(m => $"off {m.Key}  {"   !!! Ex: " + string.Join(", ", m.Value.Exceptions)}"));
-                        if (responseText.Count > tmp)
+                        if (responseText.Count > groupStart)
                         {
                             responseText.Add(string.Empty);
                         }
-                        tmp = responseText.Count;
+                        groupStart = responseText.Count;
                         responseText.AddRange(levelsRegistered.Where(m => m.Value.Enabled && m.Value.Exceptions.Any() && m.Value.Times == null).Select(m => $"on {m.Key}  {"   !!! Ex: " + string.Join(", ", m.Value.Exceptions)}"));
-                        if (responseText.Count > tmp)
+                        if (responseText.Count > groupStart)
                         {
                             responseText.Add(string.Empty);
                         }
-                        tmp = responseText.Count;
+                        groupStart = responseText.Count;
                         responseText.AddRange(levelsRegistered.Where(m => m.Value.Enabled && m.Value.Exceptions.Any() && m.Value.Times != null).Select(m => $"on {m.Key}  {"   !!! Ex: " + string.Join(", ", m.Value.Exceptions)} {" !!! Time Constraints: " + m.Value.Times}"));
-                        if (responseText.Count > tmp)
+                        if (responseText.Count > groupStart)
                         {
                             responseText.Add(string.Empty);
                         }
-                        tmp = responseText.Count;
+                        groupStart = responseText.Count;
                         responseText.AddRange(levelsRegistered.Where(m => m.Value.Enabled && !m.Value.Exceptions.Any() && m.Value.Times != null).Select(m => $"on {m.Key}  {" !!! Time Constraints: " + m.Value.Times} "));
-                        if (responseText.Count > tmp)
+                        if (responseText.Count > groupStart)
                         {
                             responseText.Add(string.Empty);
                         }
