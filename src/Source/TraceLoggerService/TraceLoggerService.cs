@@ -61,9 +61,7 @@ namespace NationalInstruments.Skyline.TraceLogger
 
         private static ManagedServiceBuilder GetServiceBuilder()
         {
-            ManagedServiceBuilder serviceBuilder = new ManagedServiceBuilder(Name) { NoConfigurationRequest = true };
-
-            return serviceBuilder;
+            return new ManagedServiceBuilder(Name) { NoConfigurationRequest = true };
         }
 
         [ImportingConstructor]
@@ -92,7 +90,7 @@ namespace NationalInstruments.Skyline.TraceLogger
 
             this.RegisterWorkSubscriberCallback(typeof(TraceLoggerGetIsCeipEnabledRequest), GetIsCeipEnabledRequest);
 
-            this._fileCloseThread = new Thread((ThreadStart)FileCloseThread);
+            this._fileCloseThread = new Thread(FileCloseThread);
             this._fileCloseThread.Name = "FileCloser";
             this._fileCloseThreadShouldStop = false;
             this._fileCloseThread.Start();
@@ -138,17 +136,14 @@ namespace NationalInstruments.Skyline.TraceLogger
 
         private void GetIsCeipEnabledRequest(GenericMessage message)
         {
-            bool isCeipEnabled = IsCeipEnabled();
-
             PublishResponse(
                 new TraceLoggerGetIsCeipEnabledResponse(
-                    message, isCeipEnabled));
+                    message, IsCeipEnabled()));
         }
 
         private bool IsCeipEnabled()
         {
-            int returnValue = NativeMethods.IsUDCEnabled();
-            return returnValue == 1;
+            return NativeMethods.IsUDCEnabled() == 1;
         }
 
         private void CheckForTracePointConfigurationChanges(object source, ElapsedEventArgs e)

@@ -47,7 +47,7 @@ namespace NationalInstruments.Skyline.TraceLogger
             {
                 // Read the file contents using an XML reader so that we can handle the carriage returns and new lines
                 XDocument doc = XDocument.Load(Name);
-                IEnumerable<XElement> descendants = doc.Descendants("tracepoint").Select(n => n);
+                IEnumerable<XElement> descendants = doc.Descendants("tracepoint");
                 foreach (XElement n in descendants)
                 {
                     string name = n.Attributes("name").First().Value;

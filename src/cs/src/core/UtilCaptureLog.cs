@@ -38,8 +38,7 @@ namespace NationalInstruments.Skyline.TraceLogger
             appendBuilder.Append(tempFileName);
             appendBuilder.Append(" & ping 1.1.1.1 -n 1 -w 1000 > nul");
 
-            string command = appendBuilder.ToString();
-            return command;
+            return appendBuilder.ToString();
         }
 
         /// <summary>
@@ -57,9 +56,7 @@ namespace NationalInstruments.Skyline.TraceLogger
             sortBuilder.Append(captureFileName);
             sortBuilder.Append("\" & ping 1.1.1.1 -n 1 -w 1000 > nul");
 
-            string command = sortBuilder.ToString();
-
-            return command;
+            return sortBuilder.ToString();
         }
 
         /// <summary>Runs the CaptureLog Utility.</summary>
